@@ -1,0 +1,28 @@
+using System;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using log4net;
+using log4net.Config;
+
+namespace McServer
+{
+    static class Program
+    {
+        // must be initialized first
+        public static readonly ILog Logger = LogManager.GetLogger(" >> ");
+
+        /// <summary>
+        /// Windows Forms needs a single-threaded apartment on the UI thread.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            // Blocks until the main form closes.
+            Application.Run(new app());
+            // Runs only after the form closes, not at startup.
+            Logger.Info("TCPServer Started");
+        }
+    }
+}
