@@ -259,19 +259,17 @@ namespace McServer
                     // handled below.
                     Logger.Debug($"Iteration={iter}   Session={sessionNo}   waiting for data");
 
-                    // waitTime is never reset after a read that returns data.
                     try
                     {
-                        // A return of 0 means the peer closed the connection; the Poll and Peek
-                        // check below finds that.
+                        // A return of 0 means the peer closed the connection; only then does the
+                        // check below end the session, so data read before a close is still written.
                         i = stream.Read(bytes, 0, bytes.Length);
                         // check if remote client is still connected. If not break loop
-                        if (client.Client.Poll(0, SelectMode.SelectRead))
+                        if (i == 0)
                         {
                             // Peek leaves any pending bytes in the socket for the next Read.
                             byte[] buff = new byte[1];
-                            // Readable with zero bytes to peek is how a socket reports that the
-                            // remote side closed.
+                            // Zero bytes to peek confirms that the remote side closed.
                             if (client.Client.Receive(buff, SocketFlags.Peek) == 0)
                             {
                                 // Logged at Info level because a client disconnect is an expected
@@ -285,9 +283,10 @@ namespace McServer
                                 break;
                             }
                         }
-                        // Reaching this line means data was read and the peer has not closed, so
-                        // the chunk is written below.
+                        // Reaching this line means data was read, so the chunk is written below.
                         Logger.Debug($"Iteration={iter}   Session={sessionNo}   data Available");
+                        // data ends the run of consecutive timeouts
+                        waitTime = 0;
                         
                     }
                     
@@ -296,8 +295,7 @@ namespace McServer
                     {
                         // Continue skips the write, so nothing is written on a timeout.
                         waitTime++;
-                        // ReadTimeout is in milliseconds, so this logs 3000.
-                        Logger.Info($"Iteration={iter}   Session={sessionNo}    No data in {stream.ReadTimeout} seconds");
+                        Logger.Info($"Iteration={iter}   Session={sessionNo}    No data in {stream.ReadTimeout / 1000} seconds");
                         continue;
                     }
 
