@@ -17,12 +17,13 @@ namespace McServer
         [STAThread]
         static void Main()
         {
+            // log4net settings come from McServer.exe.config
+            XmlConfigurator.Configure();
+            Logger.Info("TCPServer Started");
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Blocks until the main form closes.
             Application.Run(new app());
-            // Runs only after the form closes, not at startup.
-            Logger.Info("TCPServer Started");
         }
     }
 }
