@@ -267,21 +267,15 @@ namespace McServer
                         // check if remote client is still connected. If not break loop
                         if (i == 0)
                         {
-                            // Peek leaves any pending bytes in the socket for the next Read.
-                            byte[] buff = new byte[1];
-                            // Zero bytes to peek confirms that the remote side closed.
-                            if (client.Client.Receive(buff, SocketFlags.Peek) == 0)
-                            {
-                                // Logged at Info level because a client disconnect is an expected
-                                // way for a session to end.
-                                Logger.Info($"Iteration={iter}   Session={sessionNo}   " + "While connected, remote client disconnected. resetting tcp server");
-                                // decrease sshnId as session is terminated
-                                sessionCounter(bgwid: bgwid, sshnIdInc: sshnIdInc = false, iter: iter);
+                            // Logged at Info level because a client disconnect is an expected
+                            // way for a session to end.
+                            Logger.Info($"Iteration={iter}   Session={sessionNo}   " + "While connected, remote client disconnected. resetting tcp server");
+                            // decrease sshnId as session is terminated
+                            sessionCounter(bgwid: bgwid, sshnIdInc: sshnIdInc = false, iter: iter);
 
-                                // Closing here also ends the stream used by the Read above.
-                                client.Close();
-                                break;
-                            }
+                            // Closing here also ends the stream used by the Read above.
+                            client.Close();
+                            break;
                         }
                         // Reaching this line means data was read, so the chunk is written below.
                         Logger.Debug($"Iteration={iter}   Session={sessionNo}   data Available");
