@@ -65,7 +65,7 @@ namespace McServer
             row.SetFlowBreak(start, true);
             for (int id = 1; id <= 4; id++)
             {
-                labels[bgwid * 10 + id] = new Label { Width = 200 };
+                labels[bgwid * 10 + id] = new Label { AutoSize = true };
                 row.Controls.Add(labels[bgwid * 10 + id]);
             }
 
