@@ -72,8 +72,8 @@ namespace McServer
                 int port = Int32.Parse(portID);
                 IPAddress localAddr = IPAddress.Parse(ip);
 
-                // One 2048-byte buffer is shared by every session this listener starts, so
-                // concurrent sessions read into the same array.
+                // Each session gets its own buffer of this size, so concurrent sessions never read
+                // into the same array.
                 byte[] bytes = new byte[2048];
                 Logger.Debug($"Iteration={iter}   tcp server buffer is {bytes.Length} bytes");
                 
@@ -153,7 +153,7 @@ namespace McServer
                     writeAsync w = new writeAsync(write);
                     // The session runs on a thread-pool thread. The static client is read here,
                     // straight after the callback set it, and a later accept replaces it.
-                    w.BeginInvoke(sessionNo, client, server, bgw, ev, cts, bytes, localAddr, port, bgwid, path, fileBuffer, fileSize, null, null);
+                    w.BeginInvoke(sessionNo, client, server, bgw, ev, cts, new byte[bytes.Length], localAddr, port, bgwid, path, fileBuffer, fileSize, null, null);
                 }
             }
             catch (SocketException ex)

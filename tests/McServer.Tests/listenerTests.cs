@@ -155,6 +155,19 @@ namespace McServer.Tests
             send(port, message);
             waitForSession(6100);
             Assert.Equal(message, File.ReadAllBytes(parts()[1]));
+
+            // two clients sending at once each get their own bytes saved; the small chunks keep
+            // both sessions open until both run
+            byte[][] one = Enumerable.Repeat(data(1000), 30).Append(data(3000000)).ToArray(),
+                two = Enumerable.Repeat(data(1001), 30).Append(data(3000001)).ToArray();
+            lock (labels) labels.Clear();
+            Thread other = new Thread(() => send(port, two));
+            other.Start();
+            send(port, one);
+            other.Join();
+            waitForSession(6066131);
+            Assert.Equal(new[] { one, two }.Select(c => c.SelectMany(b => b)), parts().Skip(2)
+                .GroupBy(f => Regex.Match(f, @"_session(\d+)_").Value).Select(g => g.SelectMany(File.ReadAllBytes)).OrderBy(b => b.Count()));
         }
 
         [Fact]
