@@ -10,9 +10,8 @@ using static McServer.Program;
 namespace McServer
 {
     /// <summary>
-    /// Static state shared by every listener worker: byte totals, session counts and the last
-    /// accepted client are common to all four servers, so concurrent sessions share and overwrite
-    /// them.
+    /// Static state shared by every listener worker: byte totals and session counts are common to
+    /// all four servers; each server has its own accept event and last accepted client.
     /// </summary>
     public class listener
     {
@@ -31,8 +30,8 @@ namespace McServer
         // keeps track of how many iterations user has connected 
         public static int iter =0;
 
-        // Signals if client has connected
-        public static ManualResetEventSlim tcpClientConnected = new ManualResetEventSlim (false);
+        // Signals if client has connected, one per server at bgwid - 1
+        public static ManualResetEventSlim[] tcpClientConnected = { new ManualResetEventSlim (false), new ManualResetEventSlim (false), new ManualResetEventSlim (false), new ManualResetEventSlim (false) };
 
         // regardless of the type of BackgroundWorker the signature for the event handler is the same
         public static event System.Action<string, int> UpdateLabel;
@@ -44,8 +43,8 @@ namespace McServer
         // 1-   active clients, 2- cancellation msg, 3- error msg, 4- byte count
         public static int updateLabelID;
 
-        // create tcp listener client
-        public static TcpClient client;
+        // create tcp listener client, one per server at bgwid - 1
+        public static TcpClient[] client = new TcpClient[4];
 
         // Message Delegate 
         public delegate void writeAsync(int sessionNo, TcpClient client, TcpListener server, BackgroundWorker bgw,
@@ -125,9 +124,9 @@ namespace McServer
                 {
                     // Reset must come before the next accept is posted, or an earlier Set would
                     // let Wait return at once and reuse the previous client.
-                    tcpClientConnected.Reset();
+                    tcpClientConnected[bgwid - 1].Reset();
                     // Accept requests asynchronously.
-                    server.BeginAcceptTcpClient(new AsyncCallback(handle_connection), server);
+                    server.BeginAcceptTcpClient(ar => handle_connection(ar, bgwid), server);
 
                     // Wait until a client has connected or cancel has been requested
                     // note that cancel will be requested ONLY if StopListener()
@@ -137,7 +136,7 @@ namespace McServer
                     {
                         // Returns once the accept callback sets the event, or throws when the
                         // token is cancelled.
-                        tcpClientConnected.Wait(cts.Token);
+                        tcpClientConnected[bgwid - 1].Wait(cts.Token);
                     }
                     catch (OperationCanceledException)
                     {
@@ -151,9 +150,9 @@ namespace McServer
                     // when the listener restarts.
                     sessionNo++;
                     writeAsync w = new writeAsync(write);
-                    // The session runs on a thread-pool thread. The static client is read here,
+                    // The session runs on a thread-pool thread. This server's client is read here,
                     // straight after the callback set it, and a later accept replaces it.
-                    w.BeginInvoke(sessionNo, client, server, bgw, ev, cts, new byte[bytes.Length], localAddr, port, bgwid, path, fileBuffer, fileSize, null, null);
+                    w.BeginInvoke(sessionNo, client[bgwid - 1], server, bgw, ev, cts, new byte[bytes.Length], localAddr, port, bgwid, path, fileBuffer, fileSize, null, null);
                 }
             }
             catch (SocketException ex)
@@ -178,7 +177,7 @@ namespace McServer
         }
 
         // Process the client connection.       
-        public static void handle_connection(IAsyncResult ar)
+        public static void handle_connection(IAsyncResult ar, int bgwid)
         {
             // EndAcceptTcpClient throws ObjectDisposedException once the listener is stopped with
             // an accept still pending; it is only logged, and the event stays unset.
@@ -188,10 +187,10 @@ namespace McServer
                 TcpListener listener = (TcpListener)ar.AsyncState;
 
                 // End the operation and keep the accepted client.
-                client = listener.EndAcceptTcpClient(ar);
+                client[bgwid - 1] = listener.EndAcceptTcpClient(ar);
 
                 // Signal the listening loop to continue.
-                tcpClientConnected.Set();
+                tcpClientConnected[bgwid - 1].Set();
                 
             }
             catch (Exception ex)

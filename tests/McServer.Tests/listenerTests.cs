@@ -140,6 +140,8 @@ namespace McServer.Tests
             listener.k = 0;
             string port = freePort();
             start(1, port);
+            // a second server running beside it takes none of server 1's clients
+            start(2, freePort());
 
             byte[] first = data(1000), second = data(2000), third = data(3000);
             send(port, first, second, third);
