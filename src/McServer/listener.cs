@@ -378,6 +378,10 @@ namespace McServer
             }
             catch (Exception ex)
             {
+                // A failed session also closes its client and is no longer counted.
+                sessionCounter(bgwid: bgwid, sshnIdInc: false, iter: iter);
+                client.Close();
+
                 // Label 3 carries no detail; the exception itself goes only to the log.
                 uiUpdate(bgwid: bgwid,   updateLabelID: updateLabelID = 3,   updateLabelDesc: updateLabelDesc = "An exception received. Check logs for details");
                 // Exception text is appended through its ToString, so the stack trace is logged

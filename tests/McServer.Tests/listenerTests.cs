@@ -48,11 +48,11 @@ namespace McServer.Tests
         }
 
         // What app's Start button runs for server bgwid.
-        BackgroundWorker start(int bgwid, string port, string size = "100KB")
+        BackgroundWorker start(int bgwid, string port, string size = "100KB", string path = null)
         {
             BackgroundWorker worker = new BackgroundWorker { WorkerSupportsCancellation = true };
             CancellationTokenSource source = cts;
-            worker.DoWork += (s, e) => listener.tcp(bgwid, "127.0.0.1", port, folder, size, worker, e, source);
+            worker.DoWork += (s, e) => listener.tcp(bgwid, "127.0.0.1", port, path ?? folder, size, worker, e, source);
             worker.RunWorkerCompleted += (s, e) => ended[worker] = e.Error;
             workers.Add(worker);
             // started outside xunit's synchronization context, which would wait for the worker
@@ -95,8 +95,8 @@ namespace McServer.Tests
             return port.ToString();
         }
 
-        // Connects once the listener is up, writes each chunk a moment apart and closes right after the last.
-        static void send(string port, params byte[][] chunks)
+        // Connects once the listener is up.
+        static TcpClient connect(string port)
         {
             TcpClient client = null;
             Assert.True(waitFor(() =>
@@ -104,7 +104,13 @@ namespace McServer.Tests
                 try { client = new TcpClient("127.0.0.1", int.Parse(port)); return true; }
                 catch (SocketException) { return false; }
             }), "nothing listens on " + port);
-            using (client)
+            return client;
+        }
+
+        // Connects, writes each chunk a moment apart and closes right after the last.
+        static void send(string port, params byte[][] chunks)
+        {
+            using (TcpClient client = connect(port))
             {
                 foreach (byte[] chunk in chunks)
                 {
@@ -221,6 +227,18 @@ namespace McServer.Tests
             Assert.True(waitFor(() => ended.ContainsKey(worker)));
             Assert.IsType<FormatException>(ended[worker]);
             Assert.Equal(new[] { "Listening stopped gracefully..." }, texts(32));
+
+            // a part file that cannot be written ends the session: the client is closed and uncounted
+            string port = freePort();
+            start(4, port, path: Path.Combine(folder, "missing"));
+            using (TcpClient client = connect(port))
+            {
+                client.GetStream().Write(data(100), 0, 100);
+                client.ReceiveTimeout = 10000;
+                Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+            }
+            Assert.Equal(new[] { "An exception received. Check logs for details" }, texts(43));
+            Assert.True(waitFor(() => texts(41).Last() == "0 active session(s)"));
         }
 
         [Fact]
