@@ -5,6 +5,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Threading;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using static McServer.Program;
 
 namespace McServer
@@ -506,8 +507,9 @@ namespace McServer
         }
 
         /// <summary>
-        /// The shared count is changed without locking, while sessions run on pool threads.
+        /// Synchronized, as sessions change the shared count from pool threads.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void sessionCounter(int bgwid, bool sshnIdInc, int iter)
         {
             // True adds a session, false removes one.
@@ -527,8 +529,9 @@ namespace McServer
 
         /// <summary>
         /// Converts the running total into whole KB, or MB or GB to 3 decimals, e.g. 1536000 bytes
-        /// shows 1.465 MB.
+        /// shows 1.465 MB. Synchronized, as sessions add to the shared total from pool threads.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void uiByte(int bgwid, int i)
         {
             // appened total bytes
