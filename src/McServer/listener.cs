@@ -210,11 +210,8 @@ namespace McServer
             // listening loop.
             try
             {
-                // Only used to pass the increment or decrement flag to sessionCounter.
-                bool sshnIdInc;
-
                 // Increment sshnId by 1
-                sessionCounter(bgwid: bgwid, sshnIdInc: sshnIdInc = true, iter: iter);
+                sessionCounter(bgwid: bgwid, sshnIdInc: true, iter: iter);
 
                 // variables for file saving
                 NetworkStream stream = client.GetStream();
@@ -248,7 +245,7 @@ namespace McServer
                         Logger.Info($"Iteration={iter}   Session={sessionNo}   " + "While connected, remote client disconnected. resetting tcp server");
 
                         // decrease sshnId as session is terminated
-                        sessionCounter(bgwid: bgwid, sshnIdInc: sshnIdInc = false, iter: iter);
+                        sessionCounter(bgwid: bgwid, sshnIdInc: false, iter: iter);
 
                         // Closing the client also closes the network stream taken from it.
                         client.Close();
@@ -271,7 +268,7 @@ namespace McServer
                             // way for a session to end.
                             Logger.Info($"Iteration={iter}   Session={sessionNo}   " + "While connected, remote client disconnected. resetting tcp server");
                             // decrease sshnId as session is terminated
-                            sessionCounter(bgwid: bgwid, sshnIdInc: sshnIdInc = false, iter: iter);
+                            sessionCounter(bgwid: bgwid, sshnIdInc: false, iter: iter);
 
                             // Closing here also ends the stream used by the Read above.
                             client.Close();
