@@ -26,7 +26,7 @@ namespace McServer
         public static int sessionNo = 0;
 
         // number of active sessions
-        public static int sshnId;
+        public static int activeSessions;
 
         // keeps track of how many iterations user has connected 
         public static int iter =0;
@@ -166,7 +166,7 @@ namespace McServer
             finally
             {
                 // set session number back to 0
-                sshnId = 0;
+                activeSessions = 0;
                 // Null when parsing failed before the listener was created.
                 if (server != null)
                 {
@@ -210,8 +210,8 @@ namespace McServer
             // listening loop.
             try
             {
-                // Increment sshnId by 1
-                sessionCounter(bgwid: bgwid, sshnIdInc: true, iter: iter);
+                // Increment activeSessions by 1
+                sessionCounter(bgwid: bgwid, increment: true, iter: iter);
 
                 // variables for file saving
                 NetworkStream stream = client.GetStream();
@@ -244,8 +244,8 @@ namespace McServer
                         // before leaving the loop.
                         Logger.Info($"Iteration={iter}   Session={sessionNo}   " + "While connected, remote client disconnected. resetting tcp server");
 
-                        // decrease sshnId as session is terminated
-                        sessionCounter(bgwid: bgwid, sshnIdInc: false, iter: iter);
+                        // decrease activeSessions as session is terminated
+                        sessionCounter(bgwid: bgwid, increment: false, iter: iter);
 
                         // Closing the client also closes the network stream taken from it.
                         client.Close();
@@ -267,8 +267,8 @@ namespace McServer
                             // Logged at Info level because a client disconnect is an expected
                             // way for a session to end.
                             Logger.Info($"Iteration={iter}   Session={sessionNo}   " + "While connected, remote client disconnected. resetting tcp server");
-                            // decrease sshnId as session is terminated
-                            sessionCounter(bgwid: bgwid, sshnIdInc: false, iter: iter);
+                            // decrease activeSessions as session is terminated
+                            sessionCounter(bgwid: bgwid, increment: false, iter: iter);
 
                             // Closing here also ends the stream used by the Read above.
                             client.Close();
@@ -377,7 +377,7 @@ namespace McServer
             catch (Exception ex)
             {
                 // A failed session also closes its client and is no longer counted.
-                sessionCounter(bgwid: bgwid, sshnIdInc: false, iter: iter);
+                sessionCounter(bgwid: bgwid, increment: false, iter: iter);
                 client.Close();
 
                 // Label 3 carries no detail; the exception itself goes only to the log.
@@ -507,21 +507,21 @@ namespace McServer
         /// Synchronized, as sessions change the shared count from pool threads.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        private static void sessionCounter(int bgwid, bool sshnIdInc, int iter)
+        private static void sessionCounter(int bgwid, bool increment, int iter)
         {
             // True adds a session, false removes one.
-            if (sshnIdInc == true)
+            if (increment == true)
             {
-                sshnId++;
+                activeSessions++;
             }
             else
             {
-                sshnId--;
+                activeSessions--;
             }
 
             // Label 1 shows the active session count for this worker.
-            uiUpdate(bgwid: bgwid, updateLabelID: updateLabelID = 1, updateLabelDesc: updateLabelDesc = sshnId + " active session(s)");
-            Logger.Info(sshnId + " active session(s)");
+            uiUpdate(bgwid: bgwid, updateLabelID: updateLabelID = 1, updateLabelDesc: updateLabelDesc = activeSessions + " active session(s)");
+            Logger.Info(activeSessions + " active session(s)");
         }
 
         /// <summary>
