@@ -17,7 +17,7 @@ namespace McServer
     public class listener
     {
         // keeps track of how many bytes are received from TCP clients.
-        public static decimal k = 0;
+        public static decimal totalBytes = 0;
 
         // keeps the received byte total as shown on the GUI.
         public static decimal ktxt = 0;
@@ -532,29 +532,29 @@ namespace McServer
         private static void uiByte(int bgwid, int i)
         {
             // appened total bytes
-            k = k + i;
+            totalBytes = totalBytes + i;
             // The unscaled value is kept for totals under 1024 bytes.
-            ktxt = k;
+            ktxt = totalBytes;
             // The byte thresholds are powers of 1024: 1024, 1048576 and 1073741824.
-            if (k < 1048576 && k >= 1024)
+            if (totalBytes < 1048576 && totalBytes >= 1024)
             {
-                ktxt=k/1024;
+                ktxt=totalBytes/1024;
                 // Math.Round overwrites the division on the line above with a whole number of KB.
-                ktxt = Math.Round(k / 1024, 0);
+                ktxt = Math.Round(totalBytes / 1024, 0);
                 uiUpdate(bgwid: bgwid,   updateLabelID: updateLabelID = 4,   updateLabelDesc: updateLabelDesc = ktxt + " KB");
                 Logger.Debug($"Iteration={iter}   Session={sessionNo}   Total of " + ktxt  + " KB received");
             }
 
-            else if (k < 1073741824 && k >= 1048576)
+            else if (totalBytes < 1073741824 && totalBytes >= 1048576)
             {
-                ktxt = Math.Round(k / 1024 / 1024, 3);
+                ktxt = Math.Round(totalBytes / 1024 / 1024, 3);
                 uiUpdate(bgwid: bgwid,   updateLabelID: updateLabelID = 4,   updateLabelDesc: updateLabelDesc = ktxt + " MB");
                 Logger.Debug($"Iteration={iter}   Session={sessionNo}   Total of " + ktxt + " MB received");
             }
 
-            else if (k >= 1073741824)
+            else if (totalBytes >= 1073741824)
             {
-                ktxt = Math.Round(k/1024/1024/1024, 3);
+                ktxt = Math.Round(totalBytes/1024/1024/1024, 3);
                 uiUpdate(bgwid: bgwid,   updateLabelID: updateLabelID = 4,   updateLabelDesc: updateLabelDesc = ktxt + " GB");
                 Logger.Debug($"Iteration={iter}   Session={sessionNo}   Total of " + ktxt + " GB received");
             }

@@ -143,7 +143,7 @@ namespace McServer.Tests
         [Fact]
         public void receive_saves_each_session_into_a_part_and_updates_the_labels()
         {
-            listener.k = 0;
+            listener.totalBytes = 0;
             string port = freePort();
             start(1, port);
             // a second server running beside it takes none of server 1's clients
