@@ -538,8 +538,6 @@ namespace McServer
             // The byte thresholds are powers of 1024: 1024, 1048576 and 1073741824.
             if (totalBytes < 1048576 && totalBytes >= 1024)
             {
-                ktxt=totalBytes/1024;
-                // Math.Round overwrites the division on the line above with a whole number of KB.
                 ktxt = Math.Round(totalBytes / 1024, 0);
                 uiUpdate(bgwid: bgwid,   updateLabelID: updateLabelID = 4,   updateLabelDesc: updateLabelDesc = ktxt + " KB");
                 Logger.Debug($"Iteration={iter}   Session={sessionNo}   Total of " + ktxt  + " KB received");
